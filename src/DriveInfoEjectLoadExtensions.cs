@@ -284,7 +284,8 @@ namespace PCDriveUpdater
             Console.WriteLine("\nSCSI Pass Through Direct struct");
             for (int i = 0; i < size; i++)
             {
-                Console.Write("\n");
+                Console.Write("{0,2:x} ", SPTDStruct[i]);
+                if ((i + 1) % 16 == 0) Console.Write("\n");
                 if ((i + 1) % 8 == 0 && (i + 1) % 16 != 0) Console.Write("- ");
             }
         }
