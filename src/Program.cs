@@ -29,9 +29,15 @@ namespace PCDriveUpdater
             return int.Parse(s, NumberStyles.HexNumber);
         }
 
+        private static void PrintSense(byte[] sensekey)
+        {
+            Console.WriteLine("sense {0:x2} {1:x2} {2:x2}", sensekey[0], sensekey[1], sensekey[2]);
+        }
+
         private static void PrintStatus(byte status, byte[] sensekey)
         {
-            Console.WriteLine("status {0:x2} sense {1:x2} {2:x2} {3:x2}", status, sensekey[0], sensekey[1], sensekey[2]);
+            Console.Write("status {0:x2} ", status);
+            PrintSense(sensekey);
         }
 
         private static unsafe void Dump(byte[] data)
@@ -130,12 +136,12 @@ namespace PCDriveUpdater
                         break;
                     case "Write_Buffer":
                         drive.Write_Buffer(Hex(args[2]), Hex(args[3]), Hex(args[4]), ref sensekey);
-                        Console.WriteLine("sense {0:x2} {1:x2} {2:x2}", sensekey[0], sensekey[1], sensekey[2]);
+                        PrintSense(sensekey);
                         break;
                     case "Read_Buffer":
                         data = new byte[Hex(args[4])];
                         Console.WriteLine("returned {0}", drive.Read_Buffer(Hex(args[2]), Hex(args[3]), data.Length, ref data, ref sensekey));
-                        Console.WriteLine("sense {0:x2} {1:x2} {2:x2}", sensekey[0], sensekey[1], sensekey[2]);
+                        PrintSense(sensekey);
                         Dump(data);
                         break;
                     case "PLDS_Vendor_Command_df":
@@ -144,7 +150,7 @@ namespace PCDriveUpdater
                             ? drive.PLDS_Vendor_Command_df(Hex(args[2]), Hex(args[3]), data.Length, ref data, ref sensekey, (byte)Hex(args[5]), (byte)Hex(args[6]))
                             : drive.PLDS_Vendor_Command_df(Hex(args[2]), Hex(args[3]), data.Length, ref data, ref sensekey, args.Length > 5 ? Hex(args[5]) : 0);
                         Console.WriteLine("returned {0}", result);
-                        Console.WriteLine("sense {0:x2} {1:x2} {2:x2}", sensekey[0], sensekey[1], sensekey[2]);
+                        PrintSense(sensekey);
                         Dump(data);
                         break;
                     case "kPower":

@@ -76,7 +76,8 @@ int DeviceIoControl(intptr_t handle, unsigned code, void *in, unsigned in_size, 
     }
     int drive = (int)handle;
     struct sptd *s = in;
-    unsigned char *cdb = s->Cdb, reply[256], name[16];
+    unsigned char *cdb = s->Cdb, reply[256];
+    char name[16];
     int length = -1, key = 0, asc = 0, ascq = 0;
     unsigned profile = 0, blocks = 0;
     char state[16] = "", text[64] = "";
@@ -117,8 +118,8 @@ int DeviceIoControl(intptr_t handle, unsigned code, void *in, unsigned in_size, 
         length = cdb[4] < 36 ? cdb[4] : 36;
         break;
     case 0x5A:
-        snprintf((char *)name, sizeof name, "page-%02x", cdb[2] & 0x3F);
-        n = slurp(drive, (char *)name, 0, reply + 8, sizeof reply - 8);
+        snprintf(name, sizeof name, "page-%02x", cdb[2] & 0x3F);
+        n = slurp(drive, name, 0, reply + 8, sizeof reply - 8);
         if (n < 0)
         {
             key = 5, asc = 0x24;
@@ -160,15 +161,15 @@ int DeviceIoControl(intptr_t handle, unsigned code, void *in, unsigned in_size, 
         length = 34;
         break;
     case 0x3B:
-        snprintf((char *)name, sizeof name, "buffer-%02x", cdb[2]);
-        make(drive, (char *)name, &cdb[5], 1);
+        snprintf(name, sizeof name, "buffer-%02x", cdb[2]);
+        make(drive, name, &cdb[5], 1);
         break;
     case 0x3C:
     case 0xDF:
         if (cdb[0] == 0xDF && s->DataTransferLength == 0)
             break;
-        snprintf((char *)name, sizeof name, "buffer-%02x", cdb[2]);
-        length = slurp(drive, (char *)name, cdb[3], reply, sizeof reply);
+        snprintf(name, sizeof name, "buffer-%02x", cdb[2]);
+        length = slurp(drive, name, cdb[3], reply, sizeof reply);
         if (length < 0)
             key = 5, asc = 0x24;
         break;
