@@ -230,7 +230,7 @@ namespace PCDriveUpdater
         /// </summary>
         public static void close_drive(this DriveInfo drive)
         {
-            CloseHandle(volume);
+            volume.Dispose();
         }
 
         //https://msdn.microsoft.com/en-us/library/windows/desktop/aa363858.aspx
@@ -1175,6 +1175,7 @@ namespace PCDriveUpdater
                 status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
+                handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
@@ -1194,6 +1195,7 @@ namespace PCDriveUpdater
                         sensekey[0] = pSPTDStruct[size + 2];
                         sensekey[1] = pSPTDStruct[size + 12];
                         sensekey[2] = pSPTDStruct[size + 13];
+                        Marshal.FreeHGlobal(bufferPTR);
                     }
                     else
                     {
@@ -1420,6 +1422,7 @@ namespace PCDriveUpdater
                 status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
+                handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
@@ -1437,6 +1440,7 @@ namespace PCDriveUpdater
                         sensekey[0] = pSPTDStruct[size + 2];
                         sensekey[1] = pSPTDStruct[size + 12];
                         sensekey[2] = pSPTDStruct[size + 13];
+                        Marshal.FreeHGlobal(bufferPTR);
                     }
                     else
                     {
@@ -1584,6 +1588,7 @@ namespace PCDriveUpdater
                 status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
+                handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
@@ -1601,6 +1606,7 @@ namespace PCDriveUpdater
                         sensekey[0] = pSPTDStruct[size + 2];
                         sensekey[1] = pSPTDStruct[size + 12];
                         sensekey[2] = pSPTDStruct[size + 13];
+                        Marshal.FreeHGlobal(bufferPTR);
                     }
                     else
                     {

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' kernel32 and an optical drive, not the real thing: it holds only the three
- * functions the program calls. CreateFile opens the drive folder named after \\.\ in the current
+ * functions the program declares. CreateFile opens the drive folder named after \\.\ in the current
  * directory, CloseHandle closes it, and DeviceIoControl answers IOCTL_SCSI_PASS_THROUGH_DIRECT from
  * files in that folder: disc ("<profile hex> <blocks> <blank|appendable|complete>"), tray-open,
  * locked, inquiry, page-XX and buffer-XX. stubs/windows-drive builds it and starts the program.
