@@ -302,7 +302,7 @@ namespace PCDriveUpdater
             {
                 // DataBuffer comes from the struct copy passed by value, so the pointer is the
                 // same on every pass of the loop.
-                Byte* pDataBuffer = (Byte*)(IntPtr)sptd.DataBuffer;
+                Byte* pDataBuffer = (Byte*)sptd.DataBuffer;
 
                 Console.Write("{0,2:x} ", pDataBuffer[i]);
                 //1型式強制ドライブの強制イジェクト確認のため
@@ -527,7 +527,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!status)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -548,8 +548,8 @@ namespace PCDriveUpdater
         {
             using (SafeFileHandle volumeHandle = Open(drive, true))
             {
-                status = (byte)0xff;
-                sensekey[0] = sensekey[1] = sensekey[2] = (byte)0;
+                status = 0xff;
+                sensekey[0] = sensekey[1] = sensekey[2] = 0;
 
                 SCSI_PASS_THROUGH_DIRECT sptd = new SCSI_PASS_THROUGH_DIRECT();
 
@@ -578,7 +578,7 @@ namespace PCDriveUpdater
 
                 // Must run after StructureToPtr and before DeviceIoControl so the sense bytes
                 // start at zero.
-                ClearSenseInfo((Byte*)(IntPtr)buffer, size, inputSize);
+                ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
                 bool status1;
@@ -586,7 +586,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer; 
+                Byte* pSPTDStruct = (Byte*)buffer; 
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -596,7 +596,7 @@ namespace PCDriveUpdater
                 {
                     // Byte 2 is the ScsiStatus the driver wrote back; any nonzero value, such as
                     // CHECK CONDITION 0x02, means the drive may have returned sense.
-                    status = (byte)pSPTDStruct[2];
+                    status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         // In fixed-format sense, byte 2 carries the sense key in its low four bits
@@ -654,7 +654,7 @@ namespace PCDriveUpdater
                 IntPtr buffer = Marshal.AllocHGlobal(inputSize);
                 Marshal.StructureToPtr(sptd, buffer, false);
 
-                ClearSenseInfo((Byte*)(IntPtr)buffer, size, inputSize);
+                ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
                 bool status1;
@@ -663,7 +663,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -671,7 +671,7 @@ namespace PCDriveUpdater
                 }
                 else
                 {
-                    status = (byte)pSPTDStruct[2];
+                    status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
@@ -732,7 +732,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)totalInput,
                         buffer, (uint)totalInput, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     // Set after the call, so a false return leaves 0xFF, the value callers test
                     // for a failed transfer.
                     status = 0xFF;
@@ -743,7 +743,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -754,7 +754,7 @@ namespace PCDriveUpdater
                         {
                             // DataBuffer still holds the pinned address of inputData, so this
                             // copies straight out of inputData into outdata.
-                            Byte* pDataBuffer = (Byte*)(IntPtr)sptd.DataBuffer;
+                            Byte* pDataBuffer = (Byte*)sptd.DataBuffer;
                             for (int k = 0; k < sptd.DataTransferLength; k++)
                             {
                                 outdata[k] = pDataBuffer[k];
@@ -817,7 +817,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)totalInput,
                         buffer, (uint)totalInput, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
                     if (!status1)
                     {
@@ -826,7 +826,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -835,7 +835,7 @@ namespace PCDriveUpdater
                         }
                         else
                         {
-                            Byte* pDataBuffer = (Byte*)(IntPtr)sptd.DataBuffer;
+                            Byte* pDataBuffer = (Byte*)sptd.DataBuffer;
                             for (int k = 0; k < sptd.DataTransferLength; k++)
                             {
                                 outdata[k] = pDataBuffer[k];
@@ -898,7 +898,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
                     if (!status1)
                     {
@@ -907,7 +907,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -973,7 +973,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
                     if (!status1)
                     {
@@ -982,7 +982,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -1042,7 +1042,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!status)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1089,7 +1089,7 @@ namespace PCDriveUpdater
 
                 Marshal.StructureToPtr(sptd, buffer, false);
 
-                ClearSenseInfo((Byte*)(IntPtr)buffer, size, inputSize);
+                ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
                 bool status1;
@@ -1097,7 +1097,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1105,7 +1105,7 @@ namespace PCDriveUpdater
                 }
                 else
                 {
-                    status = (byte)pSPTDStruct[2];
+                    status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
@@ -1178,7 +1178,7 @@ namespace PCDriveUpdater
                 handle.Free();
 
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
+                Byte* pSPTDStruct = (Byte*)bufferPTR;
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1189,7 +1189,7 @@ namespace PCDriveUpdater
                 // unmanaged block and return -1.
                 if (status1)
                 {
-                    int status = (byte)pSPTDStruct[2];
+                    int status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
@@ -1267,7 +1267,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
                     if (!status1)
                     {
@@ -1276,7 +1276,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -1345,7 +1345,7 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!status)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1353,7 +1353,7 @@ namespace PCDriveUpdater
                 }
                 else
                 {
-                    int scsiStatus = (byte)pSPTDStruct[2];
+                    int scsiStatus = pSPTDStruct[2];
                     if (scsiStatus > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
@@ -1425,7 +1425,7 @@ namespace PCDriveUpdater
                 handle.Free();
 
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
+                Byte* pSPTDStruct = (Byte*)bufferPTR;
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1434,7 +1434,7 @@ namespace PCDriveUpdater
 
                 if (status1)
                 {
-                    int status = (byte)pSPTDStruct[2];
+                    int status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
@@ -1508,7 +1508,7 @@ namespace PCDriveUpdater
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                    Byte* pSPTDStruct = (Byte*)(IntPtr)buffer;
+                    Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
                     if (!status1)
                     {
@@ -1517,7 +1517,7 @@ namespace PCDriveUpdater
                     }
                     else
                     {
-                        status = (byte)pSPTDStruct[2];
+                        status = pSPTDStruct[2];
                         if (status > 0)
                         {
                             sensekey[0] = pSPTDStruct[size + 2];
@@ -1570,8 +1570,8 @@ namespace PCDriveUpdater
                 sptd.Cdb[0] = 0xdf;
                 sptd.Cdb[1] = (byte)mode;
                 sptd.Cdb[2] = (byte)bufferId;
-                sptd.Cdb[3] = (byte)bufferOffset1; //buffer offset
-                sptd.Cdb[4] = (byte)bufferOffset2; //page size
+                sptd.Cdb[3] = bufferOffset1; //buffer offset
+                sptd.Cdb[4] = bufferOffset2; //page size
                 sptd.Cdb[5] = 0x00;
                 sptd.Cdb[6] = 0x00;
                 sptd.Cdb[7] = 0x00;
@@ -1591,7 +1591,7 @@ namespace PCDriveUpdater
                 handle.Free();
 
 
-                Byte* pSPTDStruct = (Byte*)(IntPtr)bufferPTR;
+                Byte* pSPTDStruct = (Byte*)bufferPTR;
                 if (!status1)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1600,7 +1600,7 @@ namespace PCDriveUpdater
 
                 if (status1)
                 {
-                    int status = (byte)pSPTDStruct[2];
+                    int status = pSPTDStruct[2];
                     if (status > 0)
                     {
                         sensekey[0] = pSPTDStruct[size + 2];
