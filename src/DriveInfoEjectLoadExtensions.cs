@@ -32,10 +32,9 @@ namespace PCDriveUpdater
         {
             /// <summary>
             /// Byte count of the sense area that each command appends after the marshaled struct;
-            /// the methods write the literal 24 for the same size, so changing this value alone
-            /// doesn't resize their buffers.
+            /// the methods size their blocks and set the struct's SenseInfoLength from it.
             /// </summary>
-            public const uint SenseInfoLength = 24;
+            public const byte SenseInfoLength = 24;
 
             // Values take from winioctl.h
             public const uint FILE_ANY_ACCESS = 0;
@@ -487,7 +486,7 @@ namespace PCDriveUpdater
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
                 // Header plus 24 bytes, e.g. 44 + 24 = 68 in a 32-bit process or 56 + 24 = 80 in a
                 // 64-bit one; this command leaves SenseInfoOffset at 0 even so.
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -556,7 +555,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -568,7 +567,7 @@ namespace PCDriveUpdater
                 // Sense goes directly after the header: with a 44-byte header the sense area takes
                 // bytes 44-67 of the 68-byte block.
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
 
                 sptd.Cdb[0] = 0;
 
@@ -627,7 +626,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -637,7 +636,7 @@ namespace PCDriveUpdater
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_UNSPECIFIED;
                 sptd.TimeOutValue = 30;
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
 
                 sptd.Cdb[0] = 0x1E;
 
@@ -706,7 +705,7 @@ namespace PCDriveUpdater
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
                     // Only header plus sense is allocated here; the data travels through
                     // DataBuffer, so the size of outdata doesn't affect this block.
-                    int totalInput = size + 24;
+                    int totalInput = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -716,7 +715,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = inputSize;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)pinputData;
 
@@ -786,7 +785,7 @@ namespace PCDriveUpdater
                     sptd.Cdb = new byte[16];
 
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                    int totalInput = size + 24;
+                    int totalInput = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -796,7 +795,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = 96;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)pinputData;
 
@@ -864,7 +863,7 @@ namespace PCDriveUpdater
                     sptd.Cdb = new byte[16];
 
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                    int inputSize = size + 24;
+                    int inputSize = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -874,7 +873,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = 256;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)data_results;
 
@@ -944,7 +943,7 @@ namespace PCDriveUpdater
                     sptd.Cdb = new byte[16];
 
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                    int inputSize = size + 24;
+                    int inputSize = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -954,7 +953,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = 4;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)data_results;
 
@@ -1015,7 +1014,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1024,7 +1023,7 @@ namespace PCDriveUpdater
                 sptd.CdbLength = 6;
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_UNSPECIFIED;
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 sptd.TimeOutValue = 30;
 
                 sptd.Cdb[0] = 0x1E;
@@ -1066,7 +1065,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1076,7 +1075,7 @@ namespace PCDriveUpdater
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_UNSPECIFIED;
                 sptd.TimeOutValue = 30;
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
 
                 // 0xDF lies in the vendor-specific opcode range, so what it does with 0x50 in byte
                 // 2 depends on the drive firmware; status and sense are reported as in
@@ -1137,7 +1136,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int totalInput = size + 24;
+                int totalInput = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1147,7 +1146,7 @@ namespace PCDriveUpdater
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                 sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 // A 10-second timeout, shorter than the 30 used by the standard commands.
                 sptd.TimeOutValue = 10;
                 sptd.DataBuffer = handle.AddrOfPinnedObject();
@@ -1241,7 +1240,7 @@ namespace PCDriveUpdater
                     sptd.Cdb = new byte[16];
 
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                    int inputSize = size + 24;
+                    int inputSize = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -1251,7 +1250,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = 128;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)data_results;
 
@@ -1310,7 +1309,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int inputSize = size + 24;
+                int inputSize = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1320,7 +1319,7 @@ namespace PCDriveUpdater
                 sptd.CdbLength = 12;
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_UNSPECIFIED;
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 sptd.TimeOutValue = 30;
 
                 sptd.Cdb[0] = 0x3B;
@@ -1382,7 +1381,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int totalInput = size + 24;
+                int totalInput = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1392,7 +1391,7 @@ namespace PCDriveUpdater
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                 sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 // 600 seconds lets the call wait up to ten minutes before the port driver times it
                 // out.
                 sptd.TimeOutValue = 600;
@@ -1481,7 +1480,7 @@ namespace PCDriveUpdater
                     sptd.Cdb = new byte[16];
 
                     int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                    int inputSize = size + 24;
+                    int inputSize = size + IOControl.SenseInfoLength;
 
                     sptd.Length = (short)size;
                     sptd.PathId = 0;
@@ -1491,7 +1490,7 @@ namespace PCDriveUpdater
                     sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                     sptd.DataTransferLength = 42;
                     sptd.SenseInfoOffset = (uint)size;
-                    sptd.SenseInfoLength = 24;
+                    sptd.SenseInfoLength = IOControl.SenseInfoLength;
                     sptd.TimeOutValue = 30;
                     sptd.DataBuffer = (IntPtr)data_results;
 
@@ -1553,7 +1552,7 @@ namespace PCDriveUpdater
                 sptd.Cdb = new byte[16];
 
                 int size = Marshal.SizeOf(typeof(SCSI_PASS_THROUGH_DIRECT));
-                int totalInput = size + 24;
+                int totalInput = size + IOControl.SenseInfoLength;
 
                 sptd.Length = (short)size;
                 sptd.PathId = 0;
@@ -1563,7 +1562,7 @@ namespace PCDriveUpdater
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
                 sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
-                sptd.SenseInfoLength = 24;
+                sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 sptd.TimeOutValue = 10;
                 sptd.DataBuffer = handle.AddrOfPinnedObject();
 
