@@ -519,15 +519,15 @@ namespace PCDriveUpdater
                 Marshal.StructureToPtr(sptd, buffer, false);
 
                 uint length;
-                bool status;
+                bool succeeded;
                 // One buffer serves as input and output, so after the call the driver's updated
                 // header and sense bytes sit at the same addresses the struct was written to.
-                status = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer;
-                if (!status)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -580,13 +580,13 @@ namespace PCDriveUpdater
                 ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
-                bool status1;
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                bool succeeded;
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer; 
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -656,14 +656,14 @@ namespace PCDriveUpdater
                 ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
-                bool status1;
+                bool succeeded;
 
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer;
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -726,8 +726,8 @@ namespace PCDriveUpdater
                     Marshal.StructureToPtr(sptd, buffer, false);
 
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)totalInput,
                         buffer, (uint)totalInput, out length, IntPtr.Zero);
 
@@ -735,7 +735,7 @@ namespace PCDriveUpdater
                     // Set after the call, so a false return leaves 0xFF, the value callers test
                     // for a failed transfer.
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("{0} ", error);
@@ -811,14 +811,14 @@ namespace PCDriveUpdater
                     IntPtr buffer = Marshal.AllocHGlobal(totalInput);
                     Marshal.StructureToPtr(sptd, buffer, false);
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)totalInput,
                         buffer, (uint)totalInput, out length, IntPtr.Zero);
 
                     Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("{0} ", error);
@@ -892,14 +892,14 @@ namespace PCDriveUpdater
                     IntPtr buffer = Marshal.AllocHGlobal(inputSize);
                     Marshal.StructureToPtr(sptd, buffer, false);
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                     Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("LastWin32Error {0} ", error);
@@ -967,14 +967,14 @@ namespace PCDriveUpdater
                     IntPtr buffer = Marshal.AllocHGlobal(inputSize);
                     Marshal.StructureToPtr(sptd, buffer, false);
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                     Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("LastWin32Error {0} ", error);
@@ -1036,13 +1036,13 @@ namespace PCDriveUpdater
                 Marshal.StructureToPtr(sptd, buffer, false);
 
                 uint length;
-                bool status;
-                status = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                bool succeeded;
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer;
-                if (!status)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -1091,13 +1091,13 @@ namespace PCDriveUpdater
                 ClearSenseInfo((Byte*)buffer, size, inputSize);
 
                 uint length;
-                bool status1;
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                bool succeeded;
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer;
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -1169,16 +1169,16 @@ namespace PCDriveUpdater
                 IntPtr bufferPTR = Marshal.AllocHGlobal(totalInput);
                 Marshal.StructureToPtr(sptd, bufferPTR, false);
                 uint length;
-                bool status1;
+                bool succeeded;
 
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
                 handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)bufferPTR;
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -1186,7 +1186,7 @@ namespace PCDriveUpdater
 
                 // Kept separate from the error print above so the failure branch can free the
                 // unmanaged block and return -1.
-                if (status1)
+                if (succeeded)
                 {
                     int status = pSPTDStruct[2];
                     if (status > 0)
@@ -1261,14 +1261,14 @@ namespace PCDriveUpdater
                     IntPtr buffer = Marshal.AllocHGlobal(inputSize);
                     Marshal.StructureToPtr(sptd, buffer, false);
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                     Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("{0} ", error);
@@ -1339,13 +1339,13 @@ namespace PCDriveUpdater
                 Marshal.StructureToPtr(sptd, buffer, false);
 
                 uint length;
-                bool status;
-                status = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                bool succeeded;
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                 Byte* pSPTDStruct = (Byte*)buffer;
-                if (!status)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
@@ -1416,22 +1416,22 @@ namespace PCDriveUpdater
                 IntPtr bufferPTR = Marshal.AllocHGlobal(totalInput);
                 Marshal.StructureToPtr(sptd, bufferPTR, false);
                 uint length;
-                bool status1;
+                bool succeeded;
 
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
                 handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)bufferPTR;
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
                 }
 
-                if (status1)
+                if (succeeded)
                 {
                     int status = pSPTDStruct[2];
                     if (status > 0)
@@ -1502,14 +1502,14 @@ namespace PCDriveUpdater
                     IntPtr buffer = Marshal.AllocHGlobal(inputSize);
                     Marshal.StructureToPtr(sptd, buffer, false);
                     uint length;
-                    bool status1;
-                    status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                    bool succeeded;
+                    succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                         IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                         buffer, (uint)inputSize, out length, IntPtr.Zero);
 
                     Byte* pSPTDStruct = (Byte*)buffer;
                     status = 0xFF;
-                    if (!status1)
+                    if (!succeeded)
                     {
                         int error = Marshal.GetLastWin32Error();
                         Console.Write("{0} ", error);
@@ -1582,22 +1582,22 @@ namespace PCDriveUpdater
                 IntPtr bufferPTR = Marshal.AllocHGlobal(totalInput);
                 Marshal.StructureToPtr(sptd, bufferPTR, false);
                 uint length;
-                bool status1;
+                bool succeeded;
 
-                status1 = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
+                succeeded = IOControl.DeviceIoControl(volumeHandle.DangerousGetHandle(),
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, bufferPTR, (uint)totalInput,
                     bufferPTR, (uint)totalInput, out length, IntPtr.Zero);
                 handle.Free();
 
 
                 Byte* pSPTDStruct = (Byte*)bufferPTR;
-                if (!status1)
+                if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
                     Console.Write("{0} ", error);
                 }
 
-                if (status1)
+                if (succeeded)
                 {
                     int status = pSPTDStruct[2];
                     if (status > 0)
