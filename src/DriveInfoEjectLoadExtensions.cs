@@ -526,7 +526,6 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1041,7 +1040,6 @@ namespace PCDriveUpdater
                     IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, (uint)inputSize,
                     buffer, (uint)inputSize, out length, IntPtr.Zero);
 
-                Byte* pSPTDStruct = (Byte*)buffer;
                 if (!succeeded)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -1126,8 +1124,6 @@ namespace PCDriveUpdater
         {
             using (SafeFileHandle volumeHandle = Open(drive, true))
             {
-                int inputSize = bufSize;
-
                 SCSI_PASS_THROUGH_DIRECT sptd = new SCSI_PASS_THROUGH_DIRECT();
 
                 // Pins the caller's array so its address can go in DataBuffer; the drive writes
@@ -1144,7 +1140,7 @@ namespace PCDriveUpdater
                 sptd.Lun = 0;
                 sptd.CdbLength = 12;
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
-                sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
+                sptd.DataTransferLength = bufSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
                 sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 // A 10-second timeout, shorter than the 30 used by the standard commands.
@@ -1372,8 +1368,6 @@ namespace PCDriveUpdater
         {
             using (SafeFileHandle volumeHandle = Open(drive, true))
             {
-                int inputSize = bufSize;
-
                 SCSI_PASS_THROUGH_DIRECT sptd = new SCSI_PASS_THROUGH_DIRECT();
 
 
@@ -1389,7 +1383,7 @@ namespace PCDriveUpdater
                 sptd.Lun = 0;
                 sptd.CdbLength = 12;
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
-                sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
+                sptd.DataTransferLength = bufSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
                 sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 // 600 seconds lets the call wait up to ten minutes before the port driver times it
@@ -1544,8 +1538,6 @@ namespace PCDriveUpdater
         {
             using (SafeFileHandle volumeHandle = Open(drive, true))
             {
-                int inputSize = bufSize;
-
                 SCSI_PASS_THROUGH_DIRECT sptd = new SCSI_PASS_THROUGH_DIRECT();
 
                 GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
@@ -1560,7 +1552,7 @@ namespace PCDriveUpdater
                 sptd.Lun = 0;
                 sptd.CdbLength = 12;
                 sptd.DataIn = IOControl.SCSI_IOCTL_DATA_IN;
-                sptd.DataTransferLength = inputSize; // the length of DataBuffer @see PrintDataBuffer
+                sptd.DataTransferLength = bufSize; // the length of DataBuffer @see PrintDataBuffer
                 sptd.SenseInfoOffset = (uint)size;
                 sptd.SenseInfoLength = IOControl.SenseInfoLength;
                 sptd.TimeOutValue = 10;
