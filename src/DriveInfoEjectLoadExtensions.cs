@@ -206,7 +206,7 @@ namespace PCDriveUpdater
 
         [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr CreateFile(
-            string lpFIleName,
+            string lpFileName,
             uint dwDesiredAccess,
             uint dwShareMode,
             IntPtr lpSecurityAttributes,
