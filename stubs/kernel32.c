@@ -1,9 +1,10 @@
 /*
- * Stand-in for Windows' kernel32 and an optical drive, not the real thing: it holds only the three
- * functions the program declares. CreateFile opens the drive folder named after \\.\ in the current
- * directory, CloseHandle closes it, and DeviceIoControl answers IOCTL_SCSI_PASS_THROUGH_DIRECT from
- * files in that folder: disc ("<profile hex> <blocks> <blank|appendable|complete>"), tray-open,
- * locked, inquiry, page-XX and buffer-XX. stubs/windows-drive builds it and starts the program.
+ * Stand-in for Windows' kernel32 and an optical drive, not the real thing: it holds only the two
+ * functions the program calls. CreateFile opens the drive folder named after \\.\ in the current
+ * directory, as a descriptor that SafeFileHandle closes, and DeviceIoControl answers
+ * IOCTL_SCSI_PASS_THROUGH_DIRECT from files in that folder: disc ("<profile hex> <blocks>
+ * <blank|appendable|complete>"), tray-open, locked, inquiry, page-XX and buffer-XX.
+ * stubs/windows-drive builds it and starts the program.
  */
 #include <errno.h>
 #include <fcntl.h>
@@ -32,11 +33,6 @@ intptr_t CreateFile(const char *name, unsigned access, unsigned share, void *sec
     if (strncmp(name, "\\\\.\\", 4) == 0)
         name += 4;
     return open(name, O_RDONLY | O_DIRECTORY);
-}
-
-int CloseHandle(intptr_t handle)
-{
-    return close((int)handle) == 0;
 }
 
 static int has(int drive, const char *name)
